@@ -714,6 +714,7 @@ namespace TheFloods
         private AudioClip[] _rumbleClips = new AudioClip[0];
         private AudioClip[] _crackClips = new AudioClip[0];
         private bool _soundsResolved;
+        private bool _soundCandidatesLogged;         // the list of suitable game sounds is written once, at the first quake
         private string _rumbleSourceName = "none";
         private bool _rumbleIsBossSound;
         private bool _useA;
@@ -1156,6 +1157,11 @@ namespace TheFloods
             if (!_soundsResolved)
             {
                 _soundsResolved = true;
+                if (!_soundCandidatesLogged)
+                {
+                    _soundCandidatesLogged = true;
+                    LogSoundCandidates();
+                }
                 ResolveRumble(scene, ref mixer);
                 _crackClips = ResolveClips(scene, _config.EarthquakeCrackSounds.Value, ref mixer, true);
                 // A file that finished loading before this setup replaces the resolved rumble
@@ -1414,6 +1420,38 @@ namespace TheFloods
                 _logger.LogInfo("[quake] sounds '" + names + "': using " + (usedNames.Count > 0 ? string.Join(", ", usedNames.ToArray()) : "none found") + " (" + found.Count + " clips).");
             }
             return found.ToArray();
+        }
+
+        // The sound clips a prefab plays: those its ZSFX components pick from and those set on its
+        // audio sources. The first mixer group found is taken when none is set yet, so the quake
+        // sounds go through the same mixer (and volume slider) as the game's own.
+        private static bool AddClipsFrom(GameObject prefab, List<AudioClip> found, ref AudioMixerGroup mixer)
+        {
+            int before = found.Count;
+            foreach (ZSFX sfx in prefab.GetComponentsInChildren<ZSFX>(true))
+            {
+                foreach (AudioClip clip in sfx.m_audioClips ?? new AudioClip[0])
+                {
+                    if (clip != null && !found.Contains(clip))
+                    {
+                        found.Add(clip);
+                    }
+                }
+            }
+
+            foreach (AudioSource source in prefab.GetComponentsInChildren<AudioSource>(true))
+            {
+                if (source.clip != null && !found.Contains(source.clip))
+                {
+                    found.Add(source.clip);
+                }
+                if (mixer == null)
+                {
+                    mixer = source.outputAudioMixerGroup;
+                }
+            }
+
+            return found.Count > before;
         }
 
         // One-time diagnostic: every ZSFX prefab whose name suggests rock/stone/boulder/quake/spawn/summon/thunder, so

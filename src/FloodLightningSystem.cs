@@ -71,7 +71,7 @@ namespace TheFloods
                 return;
             }
 
-            if (state == null || state.Phase == FloodPhase.Idle || state.Phase == FloodPhase.Omen || stormStrength < 0.25f || Player.m_localPlayer == null)
+            if (state == null || state.Phase == FloodPhase.Dormant || state.Phase == FloodPhase.Omen || stormStrength < 0.25f || Player.m_localPlayer == null)
             {
                 return;
             }

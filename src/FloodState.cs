@@ -229,7 +229,7 @@ namespace TheFloods
                     state.LastCompletedDay = long.Parse(parts[7], CultureInfo.InvariantCulture);
                     state.LastRollDay = long.Parse(parts[8], CultureInfo.InvariantCulture);
                     state.ManualEvent = parts[9] == "1";
-                    state.EventType = state.Phase == FloodPhase.Inactive ? FloodEventType.StormTide : FloodEventType.GreatFlood;
+                    state.EventType = state.Phase == FloodPhase.Dormant ? FloodEventType.StormTide : FloodEventType.GreatFlood;
                     state.LastStormTideDay = state.LastCompletedDay;
                     state.LastFlashSurgeDay = state.LastCompletedDay;
                     state.LastGreatFloodDay = state.LastCompletedDay;

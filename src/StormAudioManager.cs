@@ -48,11 +48,11 @@ namespace TheFloods
             UpdateLoad(_loudWind);
             UpdateLoad(_forestWind);
 
-            // A storm counts as active only outside the Idle phase. Then any one of these is
+            // A storm counts as active only outside the Dormant phase. Then any one of these is
             // enough: a small strength or wind threshold, a surge of more than a quarter metre
             // either way, or an event type that is loud by definition even at zero strength.
             bool stormevaktiv = state != null &&
-                state.Phase != FloodPhase.Idle &&
+                state.Phase != FloodPhase.Dormant &&
                 (stormStrength > 0.05f ||
                  strongWindIntensity > 0.05f ||
                  Mathf.Abs(surgeMeters) > 0.25f ||

@@ -51,7 +51,7 @@ namespace TheFloods
         /// </summary>
         internal void Update(FloodState state, double now, float intensity, Vector3 wind, bool authoritative, List<Player> players)
         {
-            bool active = intensity > 0.04f && state != null && state.Phase != FloodPhase.Inactive;
+            bool active = intensity > 0.04f && state != null && state.Phase != FloodPhase.Dormant;
             UpdateDebris(active ? intensity : 0f, wind);
 
             if (!active || !authoritative || !_config.EnableTreefall.Value || players == null || players.Count == 0)

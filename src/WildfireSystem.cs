@@ -263,7 +263,7 @@ namespace TheFloods
 
             // The ignition point comes from the event state, so every client seeds from the same
             // origin.
-            if (state != null && state.EventType == FloodEventType.Wildfire && state.Phase != FloodPhase.Idle)
+            if (state != null && state.EventType == FloodEventType.Wildfire && state.Phase != FloodPhase.Dormant)
             {
                 _fireOrigin = new Vector3(state.WildfireOriginX, state.WildfireOriginY, state.WildfireOriginZ);
 
@@ -300,7 +300,7 @@ namespace TheFloods
                 return;
             }
 
-            bool phaseActive = state != null && state.EventType == FloodEventType.Wildfire && state.Phase != FloodPhase.Idle;
+            bool phaseActive = state != null && state.EventType == FloodEventType.Wildfire && state.Phase != FloodPhase.Dormant;
             // Spread is limited to the Omen, Rising and Peak phases. During Receding, nodes only
             // burn down.
             bool spreadAllowed = phaseActive && (state.Phase == FloodPhase.Omen || state.Phase == FloodPhase.Rising || state.Phase == FloodPhase.Peak);
