@@ -16,12 +16,15 @@ namespace TheFloods.Tests
     /// </summary>
     internal sealed class ModWorld : IDisposable
     {
-        internal ModWorld(string config = "", bool server = true)
+        internal ModWorld(string config = "", bool server = true, string root = null)
         {
-            Root = Path.Combine(Path.GetTempPath(), "thefloods-tests", Guid.NewGuid().ToString("N"));
+            Root = root ?? Path.Combine(Path.GetTempPath(), "thefloods-tests", Guid.NewGuid().ToString("N"));
             ConfigPath = Path.Combine(Root, "config", "modder.thefloods.cfg");
             Directory.CreateDirectory(Path.GetDirectoryName(ConfigPath));
-            File.WriteAllText(ConfigPath, config);
+            if (root == null)
+            {
+                File.WriteAllText(ConfigPath, config);
+            }
             World = HostWorld.Start(Root, server);
             World.Frames(2);
         }
