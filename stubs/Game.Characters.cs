@@ -65,7 +65,7 @@ public class Character : MonoBehaviour
     /// <summary>The physics step: find the ground under the feet, then walk.</summary>
     private void FixedUpdate()
     {
-        m_groundContact = Physics.Raycast(transform.position + Vector3.up * 0.5f, Vector3.down, out RaycastHit hit, 0.8f, LayerMask.GetMask("terrain", "static_solid", "piece", "Default"), QueryTriggerInteraction.Ignore);
+        m_groundContact = Physics.Raycast(transform.position + Vector3.up * 0.5f, Vector3.down, out RaycastHit hit, 0.8f, GroundMask, QueryTriggerInteraction.Ignore);
         m_lastGroundNormal = m_groundContact ? hit.normal : Vector3.up;
         UpdateWalking(Time.fixedDeltaTime);
     }
@@ -79,7 +79,7 @@ public class Character : MonoBehaviour
             return;
         }
         Vector3 next = transform.position + m_body.velocity * dt;
-        if (m_groundContact && Physics.Raycast(next + Vector3.up * 2f, Vector3.down, out RaycastHit ground, 4f, LayerMask.GetMask("terrain"), QueryTriggerInteraction.Ignore))
+        if (m_groundContact && Physics.Raycast(next + Vector3.up * 2f, Vector3.down, out RaycastHit ground, 4f, GroundMask, QueryTriggerInteraction.Ignore))
         {
             next.y = ground.point.y;
         }
@@ -89,6 +89,8 @@ public class Character : MonoBehaviour
     }
 
     private float GetSlideAngle() => 38f;
+
+    private static int GroundMask => LayerMask.GetMask("terrain", "static_solid", "piece", "Default");
 
     public float GetHealth() => m_health;
     public bool IsPlayer() => this is Player;

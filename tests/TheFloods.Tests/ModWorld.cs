@@ -25,6 +25,8 @@ namespace TheFloods.Tests
             {
                 File.WriteAllText(ConfigPath, config);
             }
+            // The engine's shared random generator is seeded, so every run rolls the same.
+            UnityEngine.Random.InitState(7);
             World = HostWorld.Start(Root, server);
             World.Frames(2);
         }
