@@ -74,6 +74,25 @@ namespace TheFloods.Tests
         }
 
         [Fact]
+        public void SurfaceLiftAndQueryPatchEachFollowTheirOwnSetting()
+        {
+            using (ModWorld mod = new ModWorld(NoTides + "[Flood Height]\nEnableOceanRendererLift = false\n"))
+            {
+                mod.Type("floods set 2.5");
+                WaterVolume tile = mod.World.WaterTiles[0];
+                Assert.Equal(HostWorld.SeaLevel, tile.m_waterSurface.transform.position.y, 3);
+                Assert.Equal(HostWorld.SeaLevel + 2.5f, tile.GetWaterSurface(tile.transform.position), 3);
+            }
+            using (ModWorld mod = new ModWorld(NoTides + "[Flood Height]\nEnableWaterSurfaceQueryPatch = false\n"))
+            {
+                mod.Type("floods set 2.5");
+                WaterVolume tile = mod.World.WaterTiles[0];
+                Assert.Equal(HostWorld.SeaLevel + 2.5f, tile.m_waterSurface.transform.position.y, 3);
+                Assert.Equal(HostWorld.SeaLevel, tile.GetWaterSurface(tile.transform.position), 3);
+            }
+        }
+
+        [Fact]
         public void PointIsUnderKnownWaterOnlyInsideATileAndBelowTheAppliedHeight()
         {
             using (ModWorld mod = new ModWorld(NoTides))

@@ -35,6 +35,16 @@ namespace TheFloods.Tests
         }
 
         [Fact]
+        public void NoThunderstormIsForcedWhenTheSettingIsOff()
+        {
+            using (ModWorld mod = new ModWorld("[Storm Visuals]\nEnableNativeThunderstorm = false\n"))
+            {
+                mod.Type("floods event greatflood peak");
+                Assert.Equal("Clear", mod.World.Weather.GetCurrentEnvironment().m_name);
+            }
+        }
+
+        [Fact]
         public void WildfireForcesItsConfiguredWeatherUntilThePutOut()
         {
             using (ModWorld mod = new ModWorld("[Wildfire]\nWildfireForcedEnvironment = Misty\n"))
