@@ -71,13 +71,9 @@ namespace BepInEx.Logging
 
         public string SourceName { get; }
 
-        /// <summary>Called with every line written, after it is printed and saved.</summary>
-        public static event Action<string> LineWritten;
-
         public void LogInfo(object data) => Write("Info", data);
         public void LogWarning(object data) => Write("Warning", data);
         public void LogError(object data) => Write("Error", data);
-        public void LogDebug(object data) => Write("Debug", data);
 
         private void Write(string level, object data)
         {
@@ -88,7 +84,6 @@ namespace BepInEx.Logging
                 Directory.CreateDirectory(Paths.BepInExRootPath);
                 File.AppendAllText(Path.Combine(Paths.BepInExRootPath, "LogOutput.log"), line + Environment.NewLine);
             }
-            LineWritten?.Invoke(line);
         }
     }
 }

@@ -212,7 +212,7 @@ public class Heightmap : MonoBehaviour
         TerrainCollider ground = gameObject.AddComponent<TerrainCollider>();
         ground.height = (x, z) => WorldGenerator.instance.GetHeight(x, z);
         ground.size = m_width * m_scale;
-        m_paintMask = new Texture2D(m_width + 1, m_width + 1) { name = "paintmask" };
+        m_paintMask = new Texture2D(m_width + 1, m_width + 1, TextureFormat.RGBA32, false) { name = "paintmask" };
     }
 
     private void OnDestroy() { s_heightmaps.Remove(this); }

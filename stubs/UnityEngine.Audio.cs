@@ -62,14 +62,7 @@ namespace UnityEngine
 
         public void PlayOneShot(AudioClip oneShot, float volumeScale = 1f)
         {
-            if (oneShot != null)
-            {
-                LastOneShot = oneShot;
-            }
         }
-
-        /// <summary>The last clip fired with PlayOneShot.</summary>
-        public AudioClip LastOneShot { get; private set; }
     }
 
     public sealed class AudioLowPassFilter : Behaviour

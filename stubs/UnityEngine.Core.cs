@@ -56,11 +56,7 @@ namespace UnityEngine
             obj.DestroyNow();
         }
 
-        public static void DestroyImmediate(Object obj) => Destroy(obj);
-
         public static void DontDestroyOnLoad(Object obj) { }
-
-        public static T Instantiate<T>(T original) where T : Object => (T)original.CloneObject(null);
 
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)original.CloneObject(parent);
 
@@ -86,8 +82,6 @@ namespace UnityEngine
         internal readonly List<Component> _components = new List<Component>();
         private bool _activeSelf = true;
 
-        public GameObject() : this("New Game Object") { }
-
         public GameObject(string name)
         {
             this.name = name;
@@ -98,7 +92,6 @@ namespace UnityEngine
         private readonly Transform _transform;
 
         public Transform transform => _transform;
-        public GameObject gameObject => this;
         public int layer { get; set; }
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => !_destroyed && _activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
@@ -371,9 +364,6 @@ namespace UnityEngine
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
         public Transform parent { get => _parent; set => SetParent(value, true); }
-        public int childCount => _children.Count;
-
-        public Transform GetChild(int index) => _children[index];
 
         public Vector3 lossyScale => _parent == null ? localScale : Vector3.Scale(_parent.lossyScale, localScale);
 
@@ -391,7 +381,6 @@ namespace UnityEngine
 
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 up => rotation * Vector3.up;
-        public Vector3 right => rotation * Vector3.right;
 
         public Vector3 TransformPoint(Vector3 local) => position + rotation * Vector3.Scale(lossyScale, local);
 
@@ -407,8 +396,6 @@ namespace UnityEngine
             this.position = position;
             this.rotation = rotation;
         }
-
-        public void SetParent(Transform newParent) => SetParent(newParent, true);
 
         public void SetParent(Transform newParent, bool worldPositionStays)
         {

@@ -49,7 +49,6 @@ namespace UnityEngine
         }
 
         public void Play() { _playing = true; }
-        public void Play(bool withChildren) { _playing = true; }
 
         public void Stop(bool withChildren = true, ParticleSystemStopBehavior stopBehavior = ParticleSystemStopBehavior.StopEmitting)
         {
@@ -61,8 +60,6 @@ namespace UnityEngine
         }
 
         public void Clear() { _particleEnds.Clear(); }
-
-        public void Emit(int count) => Add(count, main.startLifetime.Average);
 
         public void Emit(EmitParams emitParams, int count) => Add(count, emitParams.startLifetime > 0f ? emitParams.startLifetime : main.startLifetime.Average);
 

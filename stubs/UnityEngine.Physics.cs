@@ -50,9 +50,8 @@ namespace UnityEngine
         public Vector3 velocity;
         public float mass = 1f;
         public bool isKinematic;
-        public bool IsSleeping { get; private set; }
 
-        public void WakeUp() { IsSleeping = false; }
+        public void WakeUp() { }
 
         public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
         {
@@ -60,7 +59,6 @@ namespace UnityEngine
             switch (mode)
             {
                 case ForceMode.VelocityChange: velocity += force; break;
-                case ForceMode.Impulse: velocity += force / Mathf.Max(0.0001f, mass); break;
                 case ForceMode.Acceleration: velocity += force * dt; break;
                 default: velocity += force * dt / Mathf.Max(0.0001f, mass); break;
             }

@@ -48,8 +48,6 @@ namespace UnityEngine
         private static Texture2D s_white;
         private Color32[] _pixels;
 
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, false) { }
-
         public Texture2D(int width, int height, TextureFormat format, bool mipChain)
         {
             Resize(width, height);
@@ -65,7 +63,7 @@ namespace UnityEngine
             {
                 if (s_white == null)
                 {
-                    s_white = new Texture2D(4, 4) { name = "UnityWhite" };
+                    s_white = new Texture2D(4, 4, TextureFormat.RGBA32, false) { name = "UnityWhite" };
                     Color32[] white = new Color32[16];
                     for (int i = 0; i < white.Length; i++) white[i] = new Color32(255, 255, 255, 255);
                     s_white.SetPixels32(white);
@@ -83,7 +81,6 @@ namespace UnityEngine
         }
 
         public void SetPixel(int x, int y, Color color) { CheckReadable(); _pixels[y * width + x] = color; }
-        public Color GetPixel(int x, int y) { CheckReadable(); return _pixels[y * width + x]; }
         public Color32[] GetPixels32() { CheckReadable(); return (Color32[])_pixels.Clone(); }
 
         public void SetPixels32(Color32[] colors)
@@ -211,7 +208,6 @@ namespace UnityEngine
         }
 
         public void SetPosition(int index, Vector3 position) => _positions[index] = position;
-        public Vector3 GetPosition(int index) => _positions[index];
     }
 
     public sealed class Light : Behaviour

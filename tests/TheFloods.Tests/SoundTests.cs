@@ -29,7 +29,7 @@ namespace TheFloods.Tests
         }
 
         [Fact]
-        public void InASealedShelterOnlyTheIndoorLoopPlays()
+        public void InASealedShelterOnlyTheIndoorLoopPlaysUntilTheDoorOpens()
         {
             using (ModWorld mod = new ModWorld())
             {
@@ -47,6 +47,12 @@ namespace TheFloods.Tests
                 Assert.True(Volume("stormoutside") > 0.5f);
                 Assert.Equal(0f, Volume("loudwind"));
                 Assert.Equal(0f, Volume("windthroughtrees"));
+
+                // With the door open the shelter is no longer sealed.
+                door.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_state, 1);
+                mod.World.Wait(10f);
+                Assert.Equal(0f, Volume("stormoutside"));
+                Assert.True(Volume("loudwind") > 0.5f);
             }
         }
 
