@@ -132,11 +132,7 @@ namespace TheFloods
 
         internal void SyncPhysicsIfNeeded()
         {
-            float wanted = _lifted && _config.EnableWaterSurfaceQueryPatch.Value ? _appliedOffset : 0f;
-            if (!Mathf.Approximately(wanted, _physicsOffset))
-            {
-                _physicsOffset = wanted;
-            }
+            _physicsOffset = _lifted && _config.EnableWaterSurfaceQueryPatch.Value ? _appliedOffset : 0f;
         }
 
         internal void RestoreOriginalWaterLevel()
