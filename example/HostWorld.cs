@@ -19,6 +19,7 @@ namespace TheFloods.Example
 
         private int _printedLines;
         private int _printedMessages;
+        private int _printedHealth = -1;
 
         private HostWorld()
         {
@@ -104,7 +105,10 @@ namespace TheFloods.Example
             Frames(1);
         }
 
-        /// <summary>Console lines and centre messages that have appeared since the last call.</summary>
+        /// <summary>
+        /// Console lines and centre messages that have appeared since the last call, and the local
+        /// player's health when the health bar (empty at zero) would show a new value.
+        /// </summary>
         public List<string> TakeOutput()
         {
             List<string> output = new List<string>();
@@ -115,6 +119,12 @@ namespace TheFloods.Example
             for (; _printedMessages < Hud.m_messages.Count; _printedMessages++)
             {
                 output.Add("[" + Hud.m_messages[_printedMessages].Type + "] " + Hud.m_messages[_printedMessages].Text);
+            }
+            int health = Mathf.CeilToInt(Mathf.Max(0f, LocalPlayer.GetHealth()));
+            if (health != _printedHealth)
+            {
+                _printedHealth = health;
+                output.Add("[Health] " + health);
             }
             return output;
         }
@@ -180,7 +190,7 @@ namespace TheFloods.Example
             GameObject playerObject = new GameObject("Player");
             playerObject.transform.position = new Vector3(20f, GroundHeight(20f, 0f), 0f);
             LocalPlayer = playerObject.AddComponent<Player>();
-            LocalPlayer.m_playerID = 1001L;
+            LocalPlayer.m_playerID = server ? 1001L : 1002L;
             Player.m_localPlayer = LocalPlayer;
 
             Camera = new GameObject("GameCamera").AddComponent<GameCamera>();

@@ -6,15 +6,27 @@ namespace TheFloods.Example
     /// <summary>
     /// Starts the mod in the example world, then reads typed lines until end of input: each line
     /// goes into the game console as if typed and entered ("wait &lt;seconds&gt;" lets world time
-    /// pass instead). Console output, centre messages and log lines are printed.
+    /// pass instead). Console output, centre messages, the player's health and log lines are printed.
+    /// After the BepInEx folder, "host &lt;port&gt;" lets one peer on this machine join at that port,
+    /// and "join &lt;host&gt;:&lt;port&gt;" starts a client world joined to that host.
     /// </summary>
     internal static class Program
     {
         private static void Main(string[] args)
         {
             string root = args.Length > 0 ? args[0] : Path.Combine(Environment.CurrentDirectory, "BepInEx");
-            using (HostWorld world = HostWorld.Start(root))
+            bool join = args.Length > 2 && args[1] == "join";
+            using (HostWorld world = HostWorld.Start(root, server: !join))
             {
+                if (args.Length > 2 && args[1] == "host")
+                {
+                    ZRoutedRpc.instance.Listen(int.Parse(args[2], System.Globalization.CultureInfo.InvariantCulture));
+                }
+                else if (join)
+                {
+                    int colon = args[2].LastIndexOf(':');
+                    ZRoutedRpc.instance.Connect(args[2].Substring(0, colon), int.Parse(args[2].Substring(colon + 1), System.Globalization.CultureInfo.InvariantCulture));
+                }
                 world.Frames(20);
                 Print(world);
                 string line;

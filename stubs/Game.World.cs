@@ -1,11 +1,19 @@
 // Stand-in for the game's world and network (global namespace): the network session with its
-// clock, routed calls between peers (here: the handlers of this process), the prefab registry,
+// clock, routed calls between peers (the handlers of this process, and one second process on this
+// machine over a plain TCP link from the .NET library, at the address the example is given: one
+// line a call, with the sender's network time, which a client takes), the prefab registry,
 // sea level, weather (environments, forcing, wind, day), terrain from the world generator, the
 // terrain zones and the water tiles. Plain: each keeps what the host sets and does the little
 // that the mod relies on.
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -26,7 +34,11 @@ public class ZNet : MonoBehaviour
         if (instance == this) instance = null;
     }
 
-    private void Update() { m_netTime += Time.deltaTime; }
+    private void Update()
+    {
+        m_netTime += Time.deltaTime;
+        ZRoutedRpc.instance?.HandleIncoming(this);
+    }
 
     public bool IsServer() => m_isServer;
     public bool IsDedicated() => m_dedicated;
@@ -34,12 +46,18 @@ public class ZNet : MonoBehaviour
     public DateTime GetTime() => new DateTime((long)(m_netTime * 1e7));
 }
 
-/// <summary>Routed calls: a call is handed to every handler of that name registered in this process; target 0 is everyone.</summary>
+/// <summary>
+/// Routed calls: a call to everyone (target 0) or to this peer goes to every handler of that name
+/// registered in this process; one to everyone or to the other peer also goes over the link, if a
+/// peer is joined. A call that comes in over the link is handed to the handlers in the next frame.
+/// </summary>
 public class ZRoutedRpc
 {
     public static ZRoutedRpc instance;
 
     private readonly Dictionary<string, List<Action<long, object>>> _handlers = new Dictionary<string, List<Action<long, object>>>();
+    private readonly ConcurrentQueue<string> _incoming = new ConcurrentQueue<string>();
+    private StreamWriter _link;
 
     public ZRoutedRpc(long peerId)
     {
@@ -60,11 +78,87 @@ public class ZRoutedRpc
 
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
     {
-        if ((targetPeerID == 0L || targetPeerID == m_id) && _handlers.TryGetValue(methodName, out List<Action<long, object>> list))
+        object payload = parameters.Length > 0 ? parameters[0] : null;
+        if (targetPeerID != m_id && _link != null)
+        {
+            try
+            {
+                double time = ZNet.instance == null ? 0d : ZNet.instance.m_netTime;
+                _link.WriteLine(time.ToString("R", CultureInfo.InvariantCulture) + "\t" + m_id + "\t" + methodName + "\t" + Uri.EscapeDataString(payload as string ?? string.Empty));
+            }
+            catch (IOException)
+            {
+                _link = null;
+            }
+        }
+        if (targetPeerID == 0L || targetPeerID == m_id)
+        {
+            Dispatch(m_id, methodName, payload);
+        }
+    }
+
+    /// <summary>The host's side: lets one peer on this machine join at the port.</summary>
+    public void Listen(int port)
+    {
+        TcpListener listener = new TcpListener(IPAddress.Loopback, port);
+        listener.Start();
+        new Thread(() =>
+        {
+            TcpClient peer = listener.AcceptTcpClient();
+            listener.Stop();
+            Read(peer);
+        }) { IsBackground = true }.Start();
+    }
+
+    /// <summary>The client's side: joins the host at that address.</summary>
+    public void Connect(string host, int port)
+    {
+        TcpClient peer = new TcpClient(host, port);
+        new Thread(() => Read(peer)) { IsBackground = true }.Start();
+    }
+
+    private void Read(TcpClient peer)
+    {
+        NetworkStream stream = peer.GetStream();
+        _link = new StreamWriter(stream) { AutoFlush = true, NewLine = "\n" };
+        try
+        {
+            using (StreamReader reader = new StreamReader(stream))
+            {
+                string line;
+                while ((line = reader.ReadLine()) != null)
+                {
+                    _incoming.Enqueue(line);
+                }
+            }
+        }
+        catch (IOException)
+        {
+        }
+        _link = null;
+    }
+
+    /// <summary>Hands the calls that came in to the handlers; a client takes the host's network time.</summary>
+    internal void HandleIncoming(ZNet net)
+    {
+        while (_incoming.TryDequeue(out string line))
+        {
+            string[] parts = line.Split('\t');
+            if (!net.m_isServer)
+            {
+                net.m_netTime = double.Parse(parts[0], CultureInfo.InvariantCulture);
+            }
+            Dispatch(long.Parse(parts[1], CultureInfo.InvariantCulture), parts[2], Uri.UnescapeDataString(parts[3]));
+        }
+    }
+
+    private void Dispatch(long sender, string methodName, object payload)
+    {
+        if (_handlers.TryGetValue(methodName, out List<Action<long, object>> list))
         {
             foreach (Action<long, object> handler in list.ToArray())
             {
-                handler(m_id, parameters.Length > 0 ? parameters[0] : null);
+                handler(sender, payload);
             }
         }
     }
