@@ -15,14 +15,14 @@ namespace TheFloods.Example
         private static void Main(string[] args)
         {
             string root = args.Length > 0 ? args[0] : Path.Combine(Environment.CurrentDirectory, "BepInEx");
-            bool join = args.Length > 2 && args[1] == "join";
-            using (HostWorld world = HostWorld.Start(root, server: !join))
+            string mode = args.Length > 2 ? args[1] : null;
+            using (HostWorld world = HostWorld.Start(root, server: mode != "join"))
             {
-                if (args.Length > 2 && args[1] == "host")
+                if (mode == "host")
                 {
                     ZRoutedRpc.instance.Listen(int.Parse(args[2], System.Globalization.CultureInfo.InvariantCulture));
                 }
-                else if (join)
+                else if (mode == "join")
                 {
                     int colon = args[2].LastIndexOf(':');
                     ZRoutedRpc.instance.Connect(args[2].Substring(0, colon), int.Parse(args[2].Substring(colon + 1), System.Globalization.CultureInfo.InvariantCulture));

@@ -202,7 +202,7 @@ namespace BepInEx.Configuration
         public ConfigFile(string configPath, bool saveOnInit)
         {
             ConfigFilePath = configPath;
-            Reload();
+            Read();
             if (saveOnInit)
             {
                 Save();
@@ -210,11 +210,10 @@ namespace BepInEx.Configuration
         }
 
         public string ConfigFilePath { get; }
-        public bool SaveOnConfigSet { get; set; } = true;
 
-        public void Reload()
+        /// <summary>Keeps the file's values by key until each key is bound.</summary>
+        private void Read()
         {
-            _orphans.Clear();
             if (!File.Exists(ConfigFilePath))
             {
                 return;
@@ -238,14 +237,6 @@ namespace BepInEx.Configuration
                     _orphans[new ConfigDefinition(section, line.Substring(0, equals).Trim())] = line.Substring(equals + 1).Trim();
                 }
             }
-            foreach (ConfigEntryBase entry in _entries)
-            {
-                if (_orphans.TryGetValue(entry.Definition, out string text) && TryParse(text, entry.DefaultValue.GetType(), out object value))
-                {
-                    entry.GetType().GetMethod("Load", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(entry, new[] { value });
-                }
-                _orphans.Remove(entry.Definition);
-            }
         }
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) => Bind(section, key, defaultValue, new ConfigDescription(description));
@@ -265,10 +256,7 @@ namespace BepInEx.Configuration
             }
             _orphans.Remove(definition);
             _entries.Add(entry);
-            if (SaveOnConfigSet)
-            {
-                Save();
-            }
+            Save();
             return entry;
         }
 
