@@ -584,10 +584,10 @@ namespace TheFloods
                     return;
                 }
 
-                // The push scales from 2.5 to 6 as the tilted slope exceeds the limit by 0 to 15
-                // degrees. Example: 7.5 degrees over with a full ramp gives 4.25 per call.
+                // The push scales from 2.5 to 6 m/s per second as the tilted slope exceeds the limit by
+                // 0 to 15 degrees. Example: 7.5 degrees over with a full ramp gives 4.25 m/s per second.
                 float accel = Mathf.Lerp(2.5f, 6f, Mathf.Clamp01((toggled - limit) / 15f)) * ramp;
-                body.AddForce(downhill.normalized * accel, ForceMode.VelocityChange);
+                body.AddForce(downhill.normalized * accel * dt, ForceMode.VelocityChange);
                 if (ramp > 0.5f)
                 {
                     s_slidingRef(c) = true; // the game's own sliding flag

@@ -56,6 +56,8 @@ namespace TheFloods {
         private bool _loaded;
         private string _worldName;
         private float _lastSyncAt;
+        private float _lastSaveAt;
+        private float _savedDryness;
         private float _lastVerboseAt;
         private bool _autoTestStarted;
         private MethodInfo _currentEnvironmentMethod;
@@ -650,7 +652,7 @@ namespace TheFloods {
             if (elapsed <= 0.001) {
                 return;
             }
-            float previous = _state.DrynessIndex;
+            float previous = _savedDryness;
             float stormStrength = GetStormStrength(now);
             if (IsGroundWetForFire(now, stormStrength)) {
                 // A wet ground drains dryness completely from 1 to 0 over resetSeconds (at least
@@ -664,9 +666,9 @@ namespace TheFloods {
                 // gives +0.0025.
                 _state.DrynessIndex = Mathf.Clamp01(_state.DrynessIndex + (float)(elapsed / 3600d) * Mathf.Max(0f, _config.DrynessRisePerHour.Value) * multiplier);
             }
-            // Only saves when the change exceeds 0.01 and the last sync is more than 8 s old, so
-            // small drifts are not written every frame.
-            if (Mathf.Abs(previous - _state.DrynessIndex) > 0.01f && Time.unscaledTime - _lastSyncAt > 8f) {
+            // Only saves when the change since the last save exceeds 0.01 and that save is more
+            // than 8 s old, so small drifts are not written every frame.
+            if (Mathf.Abs(previous - _state.DrynessIndex) > 0.01f && Time.unscaledTime - _lastSaveAt > 8f) {
                 SaveAndBroadcast();
             }
         }
@@ -2247,6 +2249,8 @@ namespace TheFloods {
         private void SaveAndBroadcast() {
             if (IsAuthoritative && _loaded) {
                 _store.Save(_worldName, _state);
+                _lastSaveAt = Time.unscaledTime;
+                _savedDryness = _state.DrynessIndex;
                 BroadcastState();
             }
         }

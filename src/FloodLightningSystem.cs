@@ -186,7 +186,7 @@ namespace TheFloods
                 bolt.CreatedAt = Time.unscaledTime;
                 // The 0.42 s floor wins over the 0.3 s clamp, so bolts last 0.42–1.2 s.
                 bolt.EndsAt = Time.unscaledTime + Mathf.Clamp(Mathf.Max(_config.BoltDurationSeconds.Value, 0.42f), 0.3f, 1.2f);
-                bolt.Seed = (seed == 0 ? Environment.TickCount : seed) * 0.001f;
+                bolt.Seed = ((seed == 0 ? Environment.TickCount : seed) % 1000) * 0.001f;
                 bolt.DirectHit = direct;
                 bolt.Strength = Mathf.Clamp01(strength);
                 bolt.GlowColour = SelectBoltGlowColour(random);

@@ -188,7 +188,8 @@ namespace TheFloods
                         state.QuakeSeed = long.Parse(parts[36], CultureInfo.InvariantCulture);
                         state.NextQuakeWorldSeconds = double.Parse(parts[37], CultureInfo.InvariantCulture);
                     }
-                    state.FormatVersion = 6;
+                    // The current 38-field layout keeps the version it was written with.
+                    state.FormatVersion = parts.Length == 38 ? state.FormatVersion : 6;
                 }
                 else if (parts.Length == 16)
                 {

@@ -116,12 +116,13 @@ namespace TheFloods
 
             float clampedStrength = Mathf.Clamp01(strength);
             // Overlapping strikes keep the strongest brightness seen so far. A weaker flash never
-            // dims one that is already showing.
-            if (clampedStrength > _lightningStrength)
+            // dims one that is already showing; once a flash has ended, the next sets its own.
+            if (clampedStrength > _lightningStrength || _lightningEndsAt <= Time.unscaledTime)
             {
                 _lightningStrength = clampedStrength;
             }
-            _lightningDuration = Mathf.Clamp(duration, 0.06f, 0.35f);
+            // The fade runs over at least the time left of a flash that is still showing.
+            _lightningDuration = Mathf.Max(Mathf.Clamp(duration, 0.06f, 0.35f), _lightningEndsAt - Time.unscaledTime);
             // Extends the flash but never cuts it short. A short strike arriving during a long one
             // leaves the later end time in place.
             _lightningEndsAt = Mathf.Max(_lightningEndsAt, Time.unscaledTime + _lightningDuration);

@@ -94,6 +94,9 @@ namespace TheFloods
         private readonly FloodConfig _config;
         private readonly WildfireVfxManager _vfx;
         private readonly List<FireNode> _nodes = new List<FireNode>();
+        // The update loop's index while a node spreads; AddNode moves it down when it recycles a
+        // node below, so the loop goes on with the next unvisited node.
+        private int _spreadingIndex;
         private readonly List<ScorchMark> _scorchMarks = new List<ScorchMark>();
         private Material _fireMaterial;
         private Material _smokeMaterial;
@@ -139,6 +142,7 @@ namespace TheFloods
         private float _heatLevel;
         private bool _skyApplied;
         private bool _shimmerApplied;
+        private float _shimmerBaseIntensity;
         private Color _envFog;
         private Color _lastFog;
         private Color _envAmbient;
@@ -461,10 +465,12 @@ namespace TheFloods
                     int attempts = _nodes.Count < 100 ? 6 : _nodes.Count < 180 ? 4 : 2;
                     // AddNode can recycle this very node as the oldest when the fire is over the
                     // cap. Checking Removed stops a recycled parent from spreading any further.
+                    _spreadingIndex = i;
                     for (int a = 0; a < attempts && !node.Removed; a++)
                     {
                         TrySpread(node, canSpread, windProvider);
                     }
+                    i = _spreadingIndex;
                     spreadTicks += Stopwatch.GetTimestamp() - s0;
                 }
             }
@@ -661,10 +667,14 @@ namespace TheFloods
 
             if (level > 0.001f)
             {
-                // An effect that is switched off counts as 0 intensity. The shimmer raises it to
-                // at least our level but never lowers it below another source's.
-                float current = effect.enabled ? effect.m_intensity : 0f;
-                effect.m_intensity = Mathf.Max(current, level);
+                // An effect that is switched off counts as 0 intensity. The intensity found before
+                // the shimmer took over is kept, so the shimmer raises it to at least our level but
+                // never lowers it below another source's.
+                if (!_shimmerApplied)
+                {
+                    _shimmerBaseIntensity = effect.enabled ? effect.m_intensity : 0f;
+                }
+                effect.m_intensity = Mathf.Max(_shimmerBaseIntensity, level);
                 effect.enabled = true;
                 _shimmerApplied = true;
                 return;
@@ -673,8 +683,9 @@ namespace TheFloods
             if (_shimmerApplied)
             {
                 _shimmerApplied = false;
-                // On release, the effect is disabled only if nothing else left a visible
-                // intensity.
+                // On release, the intensity found before goes back, and the effect is disabled
+                // only if nothing else left a visible intensity.
+                effect.m_intensity = _shimmerBaseIntensity;
                 if (effect.m_intensity <= 0.001f)
                 {
                     effect.enabled = false;
@@ -1490,7 +1501,10 @@ namespace TheFloods
                 if (node == null) continue;
                 DestroyNode(node);
                 // Fields are cleared after DestroyNode, so CreateNodeVisual starts from an empty
-                // node and fallback paths see no stale objects.
+                // node and fallback paths see no stale objects. The node burns and spreads on, and
+                // its new visual starts shown, so distance culling takes it up again.
+                node.Removed = false;
+                node.Culled = false;
                 node.Root = null;
                 node.Light = null;
                 node.Particles = null;
@@ -1929,6 +1943,7 @@ namespace TheFloods
 
                 recycledNode = _nodes[oldest];
                 _nodes.RemoveAt(oldest);
+                if (oldest < _spreadingIndex) _spreadingIndex--;
                 // The recycled node is flagged Removed before anything else, so a spread loop
                 // iterating on it stops trying.
                 recycledNode.Removed = true;
@@ -2514,7 +2529,7 @@ namespace TheFloods
             bool debug = _config.DebugWildfireVfxLogging.Value;
             try
             {
-                Material current = renderer.material;
+                Material current = renderer.sharedMaterial;
                 string shaderName = current != null && current.shader != null ? current.shader.name : "<null>";
 
                 bool currentOk = current != null && current.shader != null && IsShaderCompatibleWithBuiltInPipeline(current.shader);

@@ -105,8 +105,9 @@ namespace TheFloods
             }
             // The flag is set before loading, so an exception or a failed probe is not retried on
             // every call. Only Reload, the Force methods or Dispose followed by EnsureLoaded probe
-            // again.
+            // again, and what a Reload or Force method loaded before then is unloaded first.
             _loaded = true;
+            UnloadAll();
             DetectAndLoad();
         }
 

@@ -44,9 +44,19 @@ namespace TheFloods.Tests
                 mod.World.LocalPlayer.transform.position = nodes[0];
                 mod.World.Wait(3f);
                 Assert.True(mod.World.LocalPlayer.m_health <= 80f);
+                HeatDistortImageEffect shimmer = GameCamera.instance.m_heatDistortImageEffect;
+                Assert.True(shimmer.enabled);
+
+                // Rebuilding the fire's art leaves it spreading.
+                int before = FireNodes(mod).Count;
+                mod.Type("floods wildfirevfx reload");
+                mod.World.Wait(5f);
+                Assert.True(FireNodes(mod).Count > before);
 
                 Assert.Equal("The Floods: wildfire nodes extinguished.", mod.Type("floods fireout"));
                 Assert.Empty(FireNodes(mod));
+                mod.World.Wait(3f);
+                Assert.False(shimmer.enabled);
                 Assert.Equal(FloodPhase.Dormant, mod.State.Phase);
             }
         }

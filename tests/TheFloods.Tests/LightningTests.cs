@@ -25,6 +25,9 @@ namespace TheFloods.Tests
 
                 mod.World.Frames(30);
                 Assert.Empty(Resources.FindObjectsOfTypeAll<LineRenderer>());
+                // Once that flash is over, a near miss (0.16 at most) flashes at its own strength.
+                mod.Type("floods strike");
+                Assert.Contains(GUI.Drawn, d => d.Image == Texture2D.whiteTexture && d.Color.a <= 0.16f);
 
                 mod.Field<FloodConfig>("_config").NonLethalLightning.Value = true;
                 player.m_health = 100f;

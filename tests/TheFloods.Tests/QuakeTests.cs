@@ -36,7 +36,10 @@ namespace TheFloods.Tests
                 stone.AddComponent<ZNetView>();
                 Rigidbody body = stone.AddComponent<Rigidbody>();
 
-                mod.World.Frames(30);
+                // The push is a rate of at most 6 m/s per second, so half a second of sliding gains under 3 m/s.
+                mod.World.Frames(10);
+                Assert.True(greyling.GetComponent<Rigidbody>().velocity.magnitude < 3f);
+                mod.World.Frames(50);
                 Assert.True(Vector3.Dot(greyling.transform.position - start, downhill) > 0.5f);
                 Assert.True(Vector3.Dot(body.velocity, downhill) > 0f);
 

@@ -18,7 +18,7 @@ namespace TheFloods.Tests
             FloodState saved = new FloodState { Phase = FloodPhase.Receding, EventType = FloodEventType.Drought, PeakMeters = -4.25f, DrynessIndex = 0.5f, QuakeSeed = 42L };
             Assert.True(FloodState.TryDeserialize(saved.Serialize(), out FloodState loaded));
             Assert.Equal((FloodPhase.Receding, FloodEventType.Drought, -4.25f, 0.5f, 42L), (loaded.Phase, loaded.EventType, loaded.PeakMeters, loaded.DrynessIndex, loaded.QuakeSeed));
-            Assert.Equal(6, loaded.FormatVersion);
+            Assert.Equal(7, loaded.FormatVersion);
 
             Assert.False(FloodState.TryDeserialize("1|0|0|0|3.5|4|99|-99999|-99999", out _));
             Assert.False(FloodState.TryDeserialize("1|x|0|0|3.5|4|99|-99999|-99999|0", out FloodState broken));
