@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using BepInEx.Logging;
 using HarmonyLib;
 using UnityEngine;
@@ -37,9 +38,9 @@ namespace TheFloods
         // Steep slopes: a character only slides down a slope steeper than its slide angle. In the tilted world some walkable slopes
         // become steeper than that, so the tilt has to do the sliding by hand: this remembers how far each creature has been pushed
         // down a steep slope, and the assist ramps with that so nothing snaps.
-        private static HarmonyLib.AccessTools.FieldRef<Character, Vector3> s_groundNormalRef;
-        private static HarmonyLib.AccessTools.FieldRef<Character, bool> s_slidingRef;
-        private static System.Func<Character, float> s_slideAngle;
+        private static AccessTools.FieldRef<Character, Vector3> s_groundNormalRef;
+        private static AccessTools.FieldRef<Character, bool> s_slidingRef;
+        private static Func<Character, float> s_slideAngle;
         private readonly Dictionary<int, float> _slippage = new Dictionary<int, float>();
 
         // Jolts: rolled from the seed so every client gets the same ones at the same moments. A jolt strikes about every 7-18
@@ -534,11 +535,11 @@ namespace TheFloods
                 // The character's fields and GetSlideAngle are bound once by name.
                 if (s_bodyRef == null)
                 {
-                    s_bodyRef = HarmonyLib.AccessTools.FieldRefAccess<Character, Rigidbody>("m_body");
-                    s_groundNormalRef = HarmonyLib.AccessTools.FieldRefAccess<Character, Vector3>("m_lastGroundNormal");
-                    s_slidingRef = HarmonyLib.AccessTools.FieldRefAccess<Character, bool>("m_sliding");
-                    s_slideAngle = HarmonyLib.AccessTools.MethodDelegate<System.Func<Character, float>>(
-                        HarmonyLib.AccessTools.Method(typeof(Character), "GetSlideAngle"));
+                    s_bodyRef = AccessTools.FieldRefAccess<Character, Rigidbody>("m_body");
+                    s_groundNormalRef = AccessTools.FieldRefAccess<Character, Vector3>("m_lastGroundNormal");
+                    s_slidingRef = AccessTools.FieldRefAccess<Character, bool>("m_sliding");
+                    s_slideAngle = AccessTools.MethodDelegate<Func<Character, float>>(
+                        AccessTools.Method(typeof(Character), "GetSlideAngle"));
                 }
 
                 Vector3 normal = s_groundNormalRef(c);
@@ -599,7 +600,7 @@ namespace TheFloods
             }
         }
 
-        private static HarmonyLib.AccessTools.FieldRef<Character, Rigidbody> s_bodyRef;
+        private static AccessTools.FieldRef<Character, Rigidbody> s_bodyRef;
 
         // ---------------- loose objects slide too ----------------
 
@@ -724,7 +725,7 @@ namespace TheFloods
 
         // Optional own recording on disk (Audio folder, EarthquakeSoundFile): once loaded it is used for both the rumble and the
         // jolts. Until it loads, the game sounds play.
-        private UnityEngine.Networking.UnityWebRequest _fileRequest;
+        private UnityWebRequest _fileRequest;
         private AudioClip _fileClip;
         private bool _fileLoadStarted;
 
@@ -1304,7 +1305,7 @@ namespace TheFloods
                 {
                     string uri = new Uri(path).AbsoluteUri;
                     // The request asks for MPEG audio.
-                    _fileRequest = UnityEngine.Networking.UnityWebRequestMultimedia.GetAudioClip(uri, AudioType.MPEG);
+                    _fileRequest = UnityWebRequestMultimedia.GetAudioClip(uri, AudioType.MPEG);
                     _fileRequest.SendWebRequest();
                 }
                 catch (Exception ex)
@@ -1322,10 +1323,10 @@ namespace TheFloods
 
             try
             {
-                if (_fileRequest.result == UnityEngine.Networking.UnityWebRequest.Result.Success)
+                if (_fileRequest.result == UnityWebRequest.Result.Success)
                 {
-                    _fileClip = UnityEngine.Networking.DownloadHandlerAudioClip.GetContent(_fileRequest);
-                    _logger.LogInfo("[quake] loaded earthquake sound file (" + (_fileClip != null ? _fileClip.length.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) : "?") + " s).");
+                    _fileClip = DownloadHandlerAudioClip.GetContent(_fileRequest);
+                    _logger.LogInfo("[quake] loaded earthquake sound file (" + (_fileClip != null ? _fileClip.length.ToString("0.0", CultureInfo.InvariantCulture) : "?") + " s).");
                     UseSoundFileIfLoaded();
                 }
                 else
@@ -1495,15 +1496,15 @@ namespace TheFloods
 
             if (IsQuakeActive(s, now))
             {
-                return " quake=active " + ((s.QuakeEndWorldSeconds - now) / 60d).ToString("0.0", System.Globalization.CultureInfo.InvariantCulture)
-                    + "m left tilt=" + TiltDegrees.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) + "deg"
+                return " quake=active " + ((s.QuakeEndWorldSeconds - now) / 60d).ToString("0.0", CultureInfo.InvariantCulture)
+                    + "m left tilt=" + TiltDegrees.ToString("0.0", CultureInfo.InvariantCulture) + "deg"
                     + (HeaveLevel > 0.05f ? " (HEAVE)" : string.Empty)
                     + " downhill=" + CompassName(Downhill) + " treesFelled=" + _treesFelled;
             }
 
             if (s.QuakeStartWorldSeconds > now)
             {
-                return " quake=in " + (s.QuakeStartWorldSeconds - now).ToString("0", System.Globalization.CultureInfo.InvariantCulture) + "s";
+                return " quake=in " + (s.QuakeStartWorldSeconds - now).ToString("0", CultureInfo.InvariantCulture) + "s";
             }
 
             return string.Empty;

@@ -1,6 +1,4 @@
-using System;
 using BepInEx.Configuration;
-using BepInEx.Logging;
 using UnityEngine;
 
 namespace TheFloods

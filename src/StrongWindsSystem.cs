@@ -1,4 +1,5 @@
-using BepInEx.Configuration;
+using BepInEx.Logging;
+using HarmonyLib;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -14,7 +15,7 @@ namespace TheFloods
     /// </summary>
     internal sealed class StrongWindsSystem
     {
-        private readonly BepInEx.Logging.ManualLogSource _logger;
+        private readonly ManualLogSource _logger;
         private readonly FloodConfig _config;
         private readonly List<GameObject> _treeCandidates = new List<GameObject>();
         private readonly HashSet<int> _candidateIds = new HashSet<int>();
@@ -29,7 +30,7 @@ namespace TheFloods
         private float _nextTreefallAt;
         private int _globalTreefalls;
 
-        internal StrongWindsSystem(BepInEx.Logging.ManualLogSource logger, FloodConfig config)
+        internal StrongWindsSystem(ManualLogSource logger, FloodConfig config)
         {
             _logger = logger;
             _config = config;
@@ -321,7 +322,7 @@ namespace TheFloods
 
             // The Damage(HitData) method is looked up by reflection, so any component type that
             // exposes that signature can be used.
-            MethodInfo damageMethod = HarmonyLib.AccessTools.Method(damageTarget.GetType(), "Damage", new Type[] { typeof(HitData) });
+            MethodInfo damageMethod = AccessTools.Method(damageTarget.GetType(), "Damage", new Type[] { typeof(HitData) });
             if (damageMethod == null)
             {
                 return false;
@@ -368,7 +369,7 @@ namespace TheFloods
             for (int i = 0; i < names.Length; i++)
             {
                 Component c = GetComponentNamed(tree, names[i]);
-                if (c != null && HarmonyLib.AccessTools.Method(c.GetType(), "Damage", new Type[] { typeof(HitData) }) != null)
+                if (c != null && AccessTools.Method(c.GetType(), "Damage", new Type[] { typeof(HitData) }) != null)
                 {
                     return c;
                 }
@@ -608,7 +609,7 @@ namespace TheFloods
 
             try
             {
-                MethodInfo m = HarmonyLib.AccessTools.Method(player.GetType(), "GetPlayerID", Type.EmptyTypes);
+                MethodInfo m = AccessTools.Method(player.GetType(), "GetPlayerID", Type.EmptyTypes);
                 object result = m == null ? null : m.Invoke(player, null);
                 if (result != null)
                 {

@@ -1,10 +1,9 @@
 using System;
+using System.Linq;
 using BepInEx;
-using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
 using UnityEngine;
-using UnityEngine.Rendering;
 
 namespace TheFloods
 {
@@ -194,8 +193,8 @@ namespace TheFloods
             }
 
             string result = wind
-                ? _director.HandleStrongWindsCommand(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Skip(parts, 1)))
-                : _director.HandleCommand(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Skip(parts, 1)));
+                ? _director.HandleStrongWindsCommand(parts.Skip(1).ToArray())
+                : _director.HandleCommand(parts.Skip(1).ToArray());
 
             TerminalReflection.Write(terminal, result);
             Logger.LogInfo("[console] " + original.Trim() + " -> " + result);

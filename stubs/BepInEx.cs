@@ -1,5 +1,5 @@
-// Stand-in for the BepInEx plug-in loader (BepInEx, BepInEx.Configuration, BepInEx.Logging,
-// BepInEx.Bootstrap): the plug-in base class, the BepInEx folders under one root, a config file
+// Stand-in for the BepInEx plug-in loader (BepInEx, BepInEx.Configuration, BepInEx.Logging): the
+// plug-in base class, the BepInEx folders under one root, a config file
 // that reads and writes its .cfg file, and a log source that prints each line and appends it to
 // BepInEx/LogOutput.log.
 using System;
@@ -50,14 +50,6 @@ namespace BepInEx
 
         public ConfigFile Config { get; }
         protected ManualLogSource Logger { get; }
-    }
-}
-
-namespace BepInEx.Bootstrap
-{
-    /// <summary>The loader that finds and starts plug-ins; here the host does that itself.</summary>
-    public static class Chainloader
-    {
     }
 }
 
