@@ -1573,13 +1573,13 @@ namespace TheFloods
                 // The salt is spread by the 64-bit golden-ratio constant and then mixed with
                 // xor-shift-multiply steps. Nearby salts give unrelated values, and only the seed
                 // and salt decide the result, so every client computes the same numbers.
-                long x = seed ^ ((long)(uint)salt * unchecked((long)0x9E3779B97F4A7C15));
+                long x = seed ^ ((uint)salt * unchecked((long)0x9E3779B97F4A7C15));
                 x = (x ^ (long)((ulong)x >> 33)) * unchecked((long)0xFF51AFD7ED558CCD);
                 x = (x ^ (long)((ulong)x >> 33)) * unchecked((long)0xC4CEB9FE1A85EC55);
                 x = x ^ (long)((ulong)x >> 33);
                 // The result is the remainder mod 1,000,000 divided by 1,000,000, which always
                 // lies in 0..0.999999 and never reaches 1.
-                return (float)((ulong)x % 1000000UL) / 1000000f;
+                return (ulong)x % 1000000UL / 1000000f;
             }
         }
 

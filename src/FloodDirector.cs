@@ -502,7 +502,7 @@ namespace TheFloods {
             long day = GetWorldDay(now);
             // Day length is at least 60 s, the same floor used by every other day-based conversion
             // here.
-            double daySeconds = Math.Max(60d, (double)_config.GameDaySeconds.Value);
+            double daySeconds = Math.Max(60d, _config.GameDaySeconds.Value);
             // Quiet time before day MinimumWorldDay. For example, on day 2 with a minimum of 5 and
             // 1200 s days, quiet ends 3 × 1200 = 3600 s from now. An old world gets zero.
             double quietEnds = now + Math.Max(0L, _config.MinimumWorldDay.Value - day) * daySeconds;
@@ -806,7 +806,7 @@ namespace TheFloods {
             float roll = DeterministicRoll(_worldName + "|Floods|StrikeGap|" + _state.SchedulerCycle.ToString(Invariant));
             float gap = Mathf.Lerp(longestGap, shortestGap, Mathf.Clamp01(stormStrength));
             float jitter = Mathf.Lerp(0.75f, 1.25f, roll);
-            _state.NextStrikeWorldSeconds = now + Math.Max(2d, (double)(gap * jitter));
+            _state.NextStrikeWorldSeconds = now + Math.Max(2d, gap * jitter);
         }
 
         private Player PickLightningTarget() {
@@ -1572,13 +1572,13 @@ namespace TheFloods {
         private double GetWorldAgeHours(double now) {
             long day = GetWorldDay(now);
             // Age is counted in whole days, so it moves in steps of one day length.
-            return Math.Max(0d, day * Math.Max(60d, (double)_config.GameDaySeconds.Value) / 3600d);
+            return Math.Max(0d, day * Math.Max(60d, _config.GameDaySeconds.Value) / 3600d);
         }
 
         private static double HoursToSeconds(float hours) {
             // Values of zero or below become 0.01 h (36 s), so a deadline is never set at or
             // before now.
-            return Math.Max(0.01, (double)hours) * 3600d;
+            return Math.Max(0.01, hours) * 3600d;
         }
 
         private float StartManualEvent(FloodEventType eventType, FloodPhase phase, double now) {
@@ -1794,8 +1794,8 @@ namespace TheFloods {
             if (amplitude <= 0.001f) {
                 return 0f;
             }
-            double dayLength = EnvMan.instance != null && EnvMan.instance.m_dayLengthSec > 0L ? EnvMan.instance.m_dayLengthSec : Math.Max(60d, (double)_config.GameDaySeconds.Value);
-            double cyclesPerDay = Math.Max(0.25, (double)_config.TideCyclesPerDay.Value);
+            double dayLength = EnvMan.instance != null && EnvMan.instance.m_dayLengthSec > 0L ? EnvMan.instance.m_dayLengthSec : Math.Max(60d, _config.GameDaySeconds.Value);
+            double cyclesPerDay = Math.Max(0.25, _config.TideCyclesPerDay.Value);
             double angle = now / dayLength * cyclesPerDay * Math.PI * 2d;
             return amplitude * (float)Math.Sin(angle);
         }
@@ -2132,7 +2132,7 @@ namespace TheFloods {
                     break;
                 }
             }
-            return Math.Max(1d, (double)(days * Math.Max(60f, _config.GameDaySeconds.Value)));
+            return Math.Max(1d, days * Math.Max(60f, _config.GameDaySeconds.Value));
         }
 
         private void AnnouncePhase(FloodEventType type, FloodPhase phase) {
@@ -2524,7 +2524,7 @@ namespace TheFloods {
         /// hashes usable.
         /// </summary>
         private static float DeterministicRoll(string source) {
-            return (float)((ulong)StableHash(source) % 1000000UL) / 1e6f;
+            return (ulong)StableHash(source) % 1000000UL / 1e6f;
         }
     }
 }

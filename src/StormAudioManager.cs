@@ -270,7 +270,7 @@ namespace TheFloods
 
         internal static string FindAudioPath(string fileName)
         {
-            string dir = string.Empty;
+            string dir;
             try { dir = Path.GetDirectoryName(typeof(TheFloodsPlugin).Assembly.Location) ?? string.Empty; }
             catch { dir = string.Empty; }
 

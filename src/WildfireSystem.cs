@@ -320,7 +320,7 @@ namespace TheFloods
             if (wind.sqrMagnitude < 0.001f) wind = Vector3.forward;
             wind.Normalize();
 
-            Vector3? playerPos = Player.m_localPlayer != null ? Player.m_localPlayer.transform.position : (Vector3?)null;
+            Vector3? playerPos = Player.m_localPlayer != null ? Player.m_localPlayer.transform.position : null;
 
             // Cheap LOD: at 150-250 nodes everything compares squared distance, never sqrt.
             float visibleSqr = Mathf.Max(40f, _config.FireVisibleDistance.Value);
@@ -1461,8 +1461,7 @@ namespace TheFloods
                 case "status":
                     {
                         _vfx.EnsureLoaded();
-                        string status = _vfx.DescribeStatus() + " activeNodes=" + _nodes.Count.ToString(CultureInfo.InvariantCulture);
-                        return status;
+                        return _vfx.DescribeStatus() + " activeNodes=" + _nodes.Count.ToString(CultureInfo.InvariantCulture);
                     }
 
                 case "reload":
@@ -2464,8 +2463,7 @@ namespace TheFloods
                 particleRenderer.material = GetSparkMaterial();
                 particleRenderer.renderMode = ParticleSystemRenderMode.Billboard;
             }
-            var emission2 = sparks.emission;
-            emission2.rateOverTimeMultiplier = Mathf.Max(0f, _config.SparkIntensityMultiplier.Value);
+            emission.rateOverTimeMultiplier = Mathf.Max(0f, _config.SparkIntensityMultiplier.Value);
             return new[] { sparks };
         }
 
@@ -3141,7 +3139,7 @@ namespace TheFloods
             _fireMaterial = new Material(shader);
             Texture prefabFlame = _vfx.PrefabFlameTexture;
             Texture2D artFlame = _vfx.SelectFlameTexture();
-            _fireMaterial.mainTexture = prefabFlame != null ? prefabFlame : (artFlame != null ? (Texture)artFlame : GetFlameTexture());
+            _fireMaterial.mainTexture = prefabFlame != null ? prefabFlame : (artFlame != null ? artFlame : GetFlameTexture());
             // Prefab flame art blends with alpha. Procedural flames are additive, so overlapping
             // strands brighten.
             if (prefabFlame != null)
@@ -3169,7 +3167,7 @@ namespace TheFloods
             if (shader == null) shader = Shader.Find("Unlit/Transparent");
             _emberBedMaterialShared = new Material(shader);
             Texture2D artGlow = _vfx.SelectEmberGlowTexture();
-            _emberBedMaterialShared.mainTexture = artGlow != null ? (Texture)artGlow : GetSoftParticleTexture();
+            _emberBedMaterialShared.mainTexture = artGlow != null ? artGlow : GetSoftParticleTexture();
             // The shared material's alpha comes from opacity at creation time. Procedural beds
             // copy it and then update their own copy's color every frame.
             _emberBedMaterialShared.color = new Color(0.85f, 0.22f, 0.04f, Mathf.Clamp01(_config.EmberBedOpacity.Value));
@@ -3189,7 +3187,7 @@ namespace TheFloods
             _sparkMaterial = new Material(shader);
             Texture prefabSpark = _vfx.PrefabSparkTexture;
             Texture2D artSpark = _vfx.SelectSparkTexture();
-            _sparkMaterial.mainTexture = prefabSpark != null ? prefabSpark : (artSpark != null ? (Texture)artSpark : GetSoftParticleTexture());
+            _sparkMaterial.mainTexture = prefabSpark != null ? prefabSpark : (artSpark != null ? artSpark : GetSoftParticleTexture());
             _sparkMaterial.color = new Color(1f, 0.55f, 0.18f, 0.95f);
             ConfigureBlend(_sparkMaterial, true);
             return _sparkMaterial;
@@ -3279,7 +3277,7 @@ namespace TheFloods
             // Prefab smoke texture first, then the art texture, then the procedural soft blob.
             Texture prefabSmoke = _vfx.PrefabSmokeTexture;
             Texture2D artSmoke = _vfx.SelectSmokeTexture();
-            Texture baseTex = prefabSmoke != null ? prefabSmoke : (artSmoke != null ? (Texture)artSmoke : GetSoftParticleTexture());
+            Texture baseTex = prefabSmoke != null ? prefabSmoke : (artSmoke != null ? artSmoke : GetSoftParticleTexture());
             _smokeMaterial.mainTexture = baseTex;
             _smokeMaterial.color = new Color(0.25f, 0.23f, 0.2f, 0.24f);
             ConfigureBlend(_smokeMaterial, false);
@@ -3314,7 +3312,7 @@ namespace TheFloods
             if (shader == null) shader = Shader.Find("Unlit/Transparent");
             _scorchMaterial = new Material(shader);
             Texture2D artAsh = _vfx.SelectAshTexture();
-            _scorchMaterial.mainTexture = artAsh != null ? (Texture)artAsh : GetSoftParticleTexture();
+            _scorchMaterial.mainTexture = artAsh != null ? artAsh : GetSoftParticleTexture();
             _scorchMaterial.color = new Color(0.025f, 0.02f, 0.016f, 0.34f);
             ConfigureBlend(_scorchMaterial, false);
             return _scorchMaterial;

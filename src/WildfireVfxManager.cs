@@ -314,8 +314,7 @@ namespace TheFloods
                 {
                     return null;
                 }
-                GameObject? prefab = bundle.LoadAsset<GameObject>(name);
-                return prefab;
+                return bundle.LoadAsset<GameObject>(name);
             }
             catch (Exception ex)
             {
