@@ -840,7 +840,7 @@ namespace TheFloods {
             float maxRadius = Mathf.Max(minRadius + 1f, Mathf.Min(35f, _config.IgnitionMaxRadius.Value * 0.45f));
             // Uses Unity's random generator, not the deterministic roll, so near-miss positions
             // are not reproducible.
-            float angle = UnityEngine.Random.Range(0f, 6.2831855f);
+            float angle = UnityEngine.Random.Range(0f, 2f * Mathf.PI);
             float radius = UnityEngine.Random.Range(minRadius, maxRadius);
             Vector3 candidate = centre + new Vector3(Mathf.Cos(angle) * radius, 0f, Mathf.Sin(angle) * radius);
             Vector3 grounded;
@@ -1008,7 +1008,7 @@ namespace TheFloods {
                 offset.y = 0f;
                 // Bearing is clockwise from +Z, which counts as north: atan2(x, z) in degrees,
                 // wrapped to 0..360. Rounding to 45° steps and taking mod 8 maps 350° back to N.
-                float bearing = (Mathf.Atan2(offset.x, offset.z) * 57.29578f + 360f) % 360f;
+                float bearing = (Mathf.Atan2(offset.x, offset.z) * Mathf.Rad2Deg + 360f) % 360f;
                 parts.Add(offset.magnitude.ToString("0", Invariant) + "m " + compass[Mathf.RoundToInt(bearing / 45f) % 8]);
             }
             return string.Join(", ", parts.ToArray());
@@ -1066,7 +1066,7 @@ namespace TheFloods {
                 if (player == null) {
                     continue;
                 }
-                float angle = UnityEngine.Random.Range(0f, 6.2831855f);
+                float angle = UnityEngine.Random.Range(0f, 2f * Mathf.PI);
                 float radius = UnityEngine.Random.Range(minRadius, maxRadius);
                 Vector3 candidate = player.transform.position + new Vector3(Mathf.Cos(angle) * radius, 0f, Mathf.Sin(angle) * radius);
                 Vector3 grounded;
@@ -1552,7 +1552,7 @@ namespace TheFloods {
             float duration = StartQuake(now, 0d, seconds > 0f ? Mathf.Clamp(seconds, 30f, 1800f) : 0f);
             // Recomputes the lean direction from the quake seed with the same hash slot the quake
             // system is called with here, so the reported direction is the one used.
-            float angle = 360f * EarthquakeSystem.Hash01(_state.QuakeSeed, 3) * 0.017453292f;
+            float angle = 360f * EarthquakeSystem.Hash01(_state.QuakeSeed, 3) * Mathf.Deg2Rad;
             return "The Floods: earthquake started for " + duration.ToString("0", Invariant) + " s - the land will lean down towards the " + EarthquakeSystem.CompassName(new Vector3(Mathf.Sin(angle), 0f, Mathf.Cos(angle))) + ".";
         }
 
@@ -1936,7 +1936,7 @@ namespace TheFloods {
         /// </summary>
         private Vector3 GetStormFrontDirection() {
             long seed = _state.EventSeed == 0L ? StableHash((_worldName ?? string.Empty) + "|StormFrontFallback") : _state.EventSeed;
-            float angle = DeterministicRoll((_worldName ?? string.Empty) + "|StormFront|" + seed.ToString(Invariant)) * 3.1415927f * 2f;
+            float angle = DeterministicRoll((_worldName ?? string.Empty) + "|StormFront|" + seed.ToString(Invariant)) * Mathf.PI * 2f;
             Vector3 direction = new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle));
             if (!(direction.sqrMagnitude < 0.001f)) {
                 return direction.normalized;

@@ -17,7 +17,7 @@ namespace TheFloods
         internal FloodStateStore(ManualLogSource logger)
         {
             _logger = logger;
-            _folder = Path.Combine(Paths.ConfigPath, "modder.thefloods");
+            _folder = Path.Combine(Paths.ConfigPath, TheFloodsPlugin.PluginGuid);
         }
 
         /// <summary>

@@ -101,7 +101,7 @@ namespace TheFloods
 
             Harmony harmony = new Harmony(PluginGuid);
             harmony.PatchAll(typeof(TheFloodsPlugin).Assembly);
-            Logger.LogInfo("The Broken Cycle 0.16.3: loaded. Waiting for world network.");
+            Logger.LogInfo(PluginName + " " + PluginVersion + ": loaded. Waiting for world network.");
         }
 
         private void Update()
@@ -110,9 +110,9 @@ namespace TheFloods
             {
                 if (!_rpcRegistered && ZRoutedRpc.instance != null)
                 {
-                    ZRoutedRpc.instance.Register<string>("TheFloods_State_01", ReceiveStateRpc);
-                    ZRoutedRpc.instance.Register<string>("TheFloods_Message_01", ReceiveMessageRpc);
-                    ZRoutedRpc.instance.Register<string>("TheFloods_Strike_01", ReceiveStrikeRpc);
+                    ZRoutedRpc.instance.Register<string>(FloodDirector.RpcState, ReceiveStateRpc);
+                    ZRoutedRpc.instance.Register<string>(FloodDirector.RpcMessage, ReceiveMessageRpc);
+                    ZRoutedRpc.instance.Register<string>(FloodDirector.RpcStrike, ReceiveStrikeRpc);
                     _rpcRegistered = true;
                     Logger.LogInfo("The Floods: routed RPC handlers registered.");
                 }
