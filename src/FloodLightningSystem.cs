@@ -206,8 +206,8 @@ namespace TheFloods
                     // Forks start in the lower two-thirds of the channel and never at its last two
                     // points.
                     int branchStart = UnityEngine.Random.Range(mainPath.Count / 3, mainPath.Count - 2);
-                    Vector3 start2 = mainPath[branchStart];
-                    Vector3 end = start2 + new Vector3(
+                    Vector3 forkStart = mainPath[branchStart];
+                    Vector3 end = forkStart + new Vector3(
                         Lerp(random, -36f, 36f),
                         Lerp(random, -58f, -10f),
                         Lerp(random, -36f, 36f));
@@ -217,7 +217,7 @@ namespace TheFloods
                         // Lifted 0.1 m so the fork tip is not buried in the ground.
                         end = grounded + Vector3.up * 0.1f;
                     }
-                    List<Vector3> branch = BuildJaggedChannel(start2, end, UnityEngine.Random.Range(8, 14), 8f, random);
+                    List<Vector3> branch = BuildJaggedChannel(forkStart, end, UnityEngine.Random.Range(8, 14), 8f, random);
                     AddBoltSegment(root, bolt, branch, strength * 0.78f, false, random);
                 }
 

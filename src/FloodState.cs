@@ -12,8 +12,8 @@ namespace TheFloods
     internal sealed class FloodState
     {
         /// <summary>
-        /// Every state read back from a file has this set to 6, whatever the stored first field
-        /// said.
+        /// A state read back from an older, shorter layout has this set to 6; the current layout
+        /// keeps the version it was written with.
         /// </summary>
         internal int FormatVersion = 7;
         internal FloodPhase Phase;

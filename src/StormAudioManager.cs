@@ -51,7 +51,7 @@ namespace TheFloods
             // A storm counts as active only outside the Dormant phase. Then any one of these is
             // enough: a small strength or wind threshold, a surge of more than a quarter metre
             // either way, or an event type that is loud by definition even at zero strength.
-            bool stormevaktiv = state != null &&
+            bool stormActive = state != null &&
                 state.Phase != FloodPhase.Dormant &&
                 (stormStrength > 0.05f ||
                  strongWindIntensity > 0.05f ||
@@ -61,16 +61,16 @@ namespace TheFloods
 
             // The sealed-shelter check runs only during a storm, which skips its physics queries
             // on calm frames.
-            bool strictIndendors = stormevaktiv && IsStrictSealedShelter();
+            bool strictIndoors = stormActive && IsStrictSealedShelter();
             float master = Mathf.Clamp01(_config.MasterStormAudioVolume.Value);
 
-            if (strictIndendors)
+            if (strictIndoors)
             {
                 _indoor.TargetVolume = master * Mathf.Clamp01(_config.IndoorStormAudioVolume.Value);
                 _forestWind.TargetVolume = 0f;
                 _loudWind.TargetVolume = 0f;
             }
-            else if (stormevaktiv)
+            else if (stormActive)
             {
                 float approachWall = approach != null && approach.Active ? approach.WallStrength : 0f;
                 float forestFactor = GetForestAudioFactor();

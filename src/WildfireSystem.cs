@@ -1178,13 +1178,13 @@ namespace TheFloods
                 // a full GetPixels32 read on its first compose. Zones with only expired scars are
                 // never adopted.
                 if (adopted >= 2 || !ZoneHasLiveScars(zk, recovery)) continue;
-                var tex2 = s_paintMaskField.GetValue(hm) as Texture2D;
-                if (tex2 == null) continue;
+                var paintMask = s_paintMaskField.GetValue(hm) as Texture2D;
+                if (paintMask == null) continue;
                 adopted++;
                 // Setting LastComposeAt to -100 makes the new map pass the 0.5 s dirty gate on its
                 // very next compose turn.
                 sm = new ScarredMap { Map = hm, Zone = zk, Seen = true, Dirty = true, LastComposeAt = -100f };
-                AllocateBurnBuffers(sm, tex2);
+                AllocateBurnBuffers(sm, paintMask);
                 // The lookup cannot fail here, because ZoneHasLiveScars returned true only after
                 // finding this key.
                 var scars = _scarsByZone[zk];
@@ -1850,11 +1850,11 @@ namespace TheFloods
                     hit.m_damage.m_chop = 10000f;
                     hit.m_damage.m_fire = 20f;
                     hit.m_hitType = HitData.HitType.Undefined;
-                    long tf0 = Stopwatch.GetTimestamp();
+                    long treefallStart = Stopwatch.GetTimestamp();
                     tree.Damage(hit);
-                    long tf1 = Stopwatch.GetTimestamp() - tf0;
+                    long treefallTicks = Stopwatch.GetTimestamp() - treefallStart;
                     PerfTreefalls++;
-                    if (tf1 > PerfTreefallMaxTicks) PerfTreefallMaxTicks = tf1;
+                    if (treefallTicks > PerfTreefallMaxTicks) PerfTreefallMaxTicks = treefallTicks;
                     _nextTreefallAllowedAt = Time.unscaledTime + 1.5f;
                     // At most one tree falls per trigger.
                     break;
@@ -2085,19 +2085,19 @@ namespace TheFloods
                 node.EmberGustParticles = fullFire ? CreateEmberGustLayer(root, node) : null;
                 node.HeatHazeParticles = fullFire ? CreateHeatHazeSystem(root, node) : null;
 
-                var lightmesh = root.AddComponent<Light>();
-                lightmesh.type = LightType.Point;
-                lightmesh.color = new Color(1f, 0.5f, 0.16f, 1f);
+                var fireLight = root.AddComponent<Light>();
+                fireLight.type = LightType.Point;
+                fireLight.color = new Color(1f, 0.5f, 0.16f, 1f);
                 // The light range is at least 18 m, or 3.8 times the target radius. UpdateVisual
                 // applies the same formula every refresh.
-                lightmesh.range = Mathf.Max(18f, node.TargetRadius * 3.8f);
-                lightmesh.intensity = 1.9f;
+                fireLight.range = Mathf.Max(18f, node.TargetRadius * 3.8f);
+                fireLight.intensity = 1.9f;
                 // Fire lights never cast shadows. With up to 64 enabled at once, shadowed point
                 // lights would multiply the cost.
-                lightmesh.shadows = LightShadows.None;
+                fireLight.shadows = LightShadows.None;
 
                 node.Root = root;
-                node.Light = lightmesh;
+                node.Light = fireLight;
             }
             catch (Exception ex)
             {
