@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 
 namespace TheFloods.Example
@@ -20,12 +21,12 @@ namespace TheFloods.Example
             {
                 if (mode == "host")
                 {
-                    ZRoutedRpc.instance.Listen(int.Parse(args[2], System.Globalization.CultureInfo.InvariantCulture));
+                    ZRoutedRpc.instance.Listen(int.Parse(args[2], CultureInfo.InvariantCulture));
                 }
                 else if (mode == "join")
                 {
                     int colon = args[2].LastIndexOf(':');
-                    ZRoutedRpc.instance.Connect(args[2].Substring(0, colon), int.Parse(args[2].Substring(colon + 1), System.Globalization.CultureInfo.InvariantCulture));
+                    ZRoutedRpc.instance.Connect(args[2].Substring(0, colon), int.Parse(args[2].Substring(colon + 1), CultureInfo.InvariantCulture));
                 }
                 world.Frames(20);
                 Print(world);
@@ -33,7 +34,7 @@ namespace TheFloods.Example
                 while ((line = Console.ReadLine()) != null)
                 {
                     string[] parts = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
-                    if (parts.Length == 2 && parts[0] == "wait" && float.TryParse(parts[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float seconds))
+                    if (parts.Length == 2 && parts[0] == "wait" && float.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float seconds))
                     {
                         world.Wait(seconds);
                     }

@@ -28,8 +28,7 @@ namespace TheFloods
         /// </summary>
         internal void Apply(FloodPhase phase, float stormStrength)
         {
-            string storm = _config.NativeStormEnvironment.Value;
-            Force(storm, _config.EnableNativeThunderstorm.Value && phase != FloodPhase.Dormant && stormStrength >= _config.NativeStormStartStrength.Value);
+            Force(_config.NativeStormEnvironment.Value, _config.EnableNativeThunderstorm.Value && phase != FloodPhase.Dormant && stormStrength >= _config.NativeStormStartStrength.Value);
         }
 
         internal void ApplyWildfire(float intensity)
